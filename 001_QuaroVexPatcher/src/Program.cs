@@ -17,7 +17,7 @@ namespace QuaroVex.Patcher
   internal class Program
   {
     static string configFile = "UpdateConfig.json";
-    static readonly string configLocation = "https://updates.example/downloads/Update.json";
+    static readonly string configLocation = Constants.ServerAddress("https://updates.example/downloads/Update.json");
     static readonly string subKey = "\\Software\\QuaroVex";
     static string localMachine = $"HKEY_LOCAL_MACHINE{subKey}";
     static string currentUser = $"HKEY_CURRENT_USER{subKey}";

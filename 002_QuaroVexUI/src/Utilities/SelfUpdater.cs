@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using FluentScheduler;
+using QuaroVex.Core;
 using QuaroVex.Core.Extensions;
 using QuaroVex.Core.Models;
 using Serilog;
@@ -26,7 +27,7 @@ namespace QuaroVex.UI.Utilities
 
             using (var client = new WebClient())
             {
-                var json = client.DownloadString("https://www.appvendor.example/downloads/Update.json");
+                var json = client.DownloadString(Constants.ServerAddress("https://www.appvendor.example/downloads/Update.json"));
                 var update = Newtonsoft.Json.JsonConvert.DeserializeObject<Config>(json);
                 Log.Information("{config}",
                     Newtonsoft.Json.JsonConvert.SerializeObject(update, Newtonsoft.Json.Formatting.Indented));
