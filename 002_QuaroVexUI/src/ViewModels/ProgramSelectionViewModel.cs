@@ -69,7 +69,7 @@ namespace QuaroVex.UI.ViewModels
                 if (token == null) return;
 
                 var userPrograms =
-                    (await _quaroVexApi.GetUserProgramsAsync(token, _productKey)).Programs;
+                    (await _quaroVexApi.GetUserProgramsAsync(token, _productKey))?.Programs;
 
                 // Programs with no 32-bit or 64-bit download URL are dropped, since there is
                 // nothing to update from.
@@ -94,13 +94,13 @@ namespace QuaroVex.UI.ViewModels
                 }
             });
 
-            // Turning change tracking on is what makes ItemChanging fire when a program's
+            // Turning change tracking on is what makes ItemChanged fire when a program's
             // properties change.
             Programs.ChangeTrackingEnabled = true;
 
             // When saving a toggle fails, ShouldUpdate is flipped back. That flip is itself a
-            // change, so it fires ItemChanging and UpdateDatabase again.
-            Programs.ItemChanging.Subscribe(async x =>
+            // change, so it fires ItemChanged and UpdateDatabase again.
+            Programs.ItemChanged.Subscribe(async x =>
             {
                 var result = await UpdateDatabase(x.Sender);
 

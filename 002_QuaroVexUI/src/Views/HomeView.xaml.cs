@@ -35,6 +35,7 @@ namespace QuaroVex.UI.Views
                 // show as a value on the 0–100 bar.
                 d(this.OneWayBind(ViewModel, vm => vm.DownloadProgress, window => window.ProgramProgress.IsIndeterminate, IntToBoolean));
                 d(this.OneWayBind(ViewModel, vm => vm.ProgressText, window => window.ProgramProgressText.Text));
+                d(this.OneWayBind(ViewModel, vm => vm.UpdateText, window => window.UpdateText.Text));
 
                 // Scan date information
                 d(this.OneWayBind(ViewModel, vm => vm.ScanDate, window => window.ScanDateText.Text));

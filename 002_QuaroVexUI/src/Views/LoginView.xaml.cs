@@ -26,6 +26,12 @@ namespace QuaroVex.UI.Views
                 d(this.OneWayBind(ViewModel, vm => vm.IsLoggingIn, window => window.ProgressContainer.Visibility, new BooleanToVisibilityTypeConverter()));
                 d(this.OneWayBind(ViewModel, vm => vm.IsLoggingIn, window => window.LoginContainer.Visibility, InverseBooleanToVisibiltyConverter));
 
+                // Bind the credentials; a PasswordBox exposes its SecurePassword only, so it is
+                // passed on each change.
+                d(this.Bind(ViewModel, vm => vm.Username, view => view.UsernameTextBox.Text));
+                PasswordTextBox.PasswordChanged += OnPasswordChanged;
+                d(Disposable.Create(() => PasswordTextBox.PasswordChanged -= OnPasswordChanged));
+
                 // Bind the login button with a command
                 d(this.BindCommand(ViewModel, vm => vm.Login, view => view.LoginButton));
             });
@@ -38,6 +44,11 @@ namespace QuaroVex.UI.Views
         private Visibility InverseBooleanToVisibiltyConverter(bool value)
         {
             return value == false ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ViewModel.Password = PasswordTextBox.SecurePassword;
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
