@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -5,6 +6,7 @@ using System.Security.Cryptography;
 using Microsoft.Win32;
 using QuaroVex.Core;
 using QuaroVex.Core.Extensions;
+using QuaroVex.Core.Models;
 using QuaroVex.Core.Utilities;
 using Xunit;
 
@@ -26,6 +28,18 @@ namespace QuaroVex.Tests
         {
             Assert.Equal("Sample Viewer 1".RemoveNumbers(), "Sample Viewer 12".RemoveNumbers());
             Assert.Null(((string)null).RemoveNumbers());
+        }
+
+        [Fact]
+        public void ProgramListsSortByNameAndMergeById()
+        {
+            var userPrograms = new List<Program> { new Program { Id = 2, Name = "b" }, new Program { Id = 1, Name = "A" } };
+            var generalPrograms = new[] { new Program { Id = 1, Name = "A (general)" }, new Program { Id = 3, Name = "c" } };
+
+            userPrograms.Sort();
+
+            Assert.Equal(new[] { 1, 2 }, userPrograms.Select(p => p.Id));
+            Assert.Equal(new[] { 1, 2, 3 }, userPrograms.Union(generalPrograms).Select(p => p.Id));
         }
 
         [Fact]
