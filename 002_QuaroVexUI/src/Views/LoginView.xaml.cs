@@ -16,6 +16,9 @@ namespace QuaroVex.UI.Views
         {
             InitializeComponent();
 
+            // A PasswordBox exposes its SecurePassword only, so it is passed on each change.
+            PasswordTextBox.PasswordChanged += (sender, args) => ViewModel.Password = PasswordTextBox.SecurePassword;
+
             // Bind the view model's context to the data context of the current view
             this.WhenAnyValue(x => x.ViewModel).BindTo(this, x => x.DataContext);
 
@@ -26,11 +29,8 @@ namespace QuaroVex.UI.Views
                 d(this.OneWayBind(ViewModel, vm => vm.IsLoggingIn, window => window.ProgressContainer.Visibility, new BooleanToVisibilityTypeConverter()));
                 d(this.OneWayBind(ViewModel, vm => vm.IsLoggingIn, window => window.LoginContainer.Visibility, InverseBooleanToVisibiltyConverter));
 
-                // Bind the credentials; a PasswordBox exposes its SecurePassword only, so it is
-                // passed on each change.
+                // Bind the username with the view model
                 d(this.Bind(ViewModel, vm => vm.Username, view => view.UsernameTextBox.Text));
-                PasswordTextBox.PasswordChanged += OnPasswordChanged;
-                d(Disposable.Create(() => PasswordTextBox.PasswordChanged -= OnPasswordChanged));
 
                 // Bind the login button with a command
                 d(this.BindCommand(ViewModel, vm => vm.Login, view => view.LoginButton));
@@ -44,11 +44,6 @@ namespace QuaroVex.UI.Views
         private Visibility InverseBooleanToVisibiltyConverter(bool value)
         {
             return value == false ? Visibility.Visible : Visibility.Collapsed;
-        }
-
-        private void OnPasswordChanged(object sender, RoutedEventArgs e)
-        {
-            ViewModel.Password = PasswordTextBox.SecurePassword;
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
