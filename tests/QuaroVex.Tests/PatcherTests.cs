@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
@@ -68,11 +69,16 @@ namespace QuaroVex.Tests
         [Fact]
         public void CurrentQuaroVexIsLeftAsItIs()
         {
+            // An earlier run (the README's) may have left its setup file: only this run's download counts.
+            var setup = new FileInfo(Path.Combine(Constants.ProgramData, "QuaroVexSetup.exe"));
+            var before = setup.Exists ? setup.LastWriteTimeUtc : (DateTime?)null;
+
             var log = RunPatcher("1.1.0.0");
 
             Assert.Matches(@"\[Information\] \S+ 1\.1\.0\.0", log);
             Assert.DoesNotContain("Installation exited", log);
-            Assert.False(File.Exists(Path.Combine(Constants.ProgramData, "QuaroVexSetup.exe")));
+            setup.Refresh();
+            Assert.Equal(before, setup.Exists ? setup.LastWriteTimeUtc : (DateTime?)null);
         }
     }
 }

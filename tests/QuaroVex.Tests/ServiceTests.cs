@@ -130,11 +130,14 @@ namespace QuaroVex.Tests
         [Fact]
         public async Task CancelEndsARunningSetup()
         {
-            var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+            var cancel = new CancellationTokenSource();
             var started = DateTime.Now;
+            // Started where no synchronization context is current, as in a console program.
+            var install = Task.Run(() => new PackageInstaller().InstallAsync(Installer, "/name:Slow /wait:60", cancel.Token));
+            await Task.Delay(1000);
 
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                new PackageInstaller().InstallAsync(Installer, "/name:Slow /wait:60", cancel.Token));
+            cancel.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => install);
 
             Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(30));
         }

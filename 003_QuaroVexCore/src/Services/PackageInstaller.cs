@@ -28,7 +28,7 @@ namespace QuaroVex.Core.Services
             token.ThrowIfCancellationRequested();
             using (var process = new Process { StartInfo = StartInfo(file, arguments), EnableRaisingEvents = true })
             {
-                var exited = new TaskCompletionSource<int>();
+                var exited = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
                 process.Exited += (sender, args) => exited.TrySetResult(process.ExitCode);
                 process.Start();
                 using (token.Register(() =>
