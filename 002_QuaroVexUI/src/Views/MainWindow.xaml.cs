@@ -55,7 +55,6 @@ namespace QuaroVex.UI.Views
         private void ShowWindow(object sender, RoutedEventArgs e)
         {
             Show();
-            Visibility = Visibility.Visible;
             WindowState = WindowState.Normal;
             Activate();
         }
