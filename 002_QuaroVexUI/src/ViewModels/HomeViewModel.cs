@@ -61,7 +61,7 @@ namespace QuaroVex.UI.ViewModels
                 IsCanceled = false;
                 string programPath = string.Empty;
                 Programs.Clear();
-                x.Where(c => !string.IsNullOrWhiteSpace(c.Url32) || !string.IsNullOrWhiteSpace(c.Url64))
+                x.Where(c => !string.IsNullOrWhiteSpace(c.Url32) || Environment.Is64BitOperatingSystem && !string.IsNullOrWhiteSpace(c.Url64))
                     .ToList().ForEach(p =>
                                       {
                                           p.Status = "Queued";
@@ -238,7 +238,7 @@ namespace QuaroVex.UI.ViewModels
                     if (!userPrograms.Any())
                     {
                         var updatedList = (await PopulateInstalledProgramsAsync(globalPrograms, true)).ToList();
-                        updatedList.ForEach(async x => await _quaroVexApi.UpdateProgram(token, id, x.Id, x.ShouldUpdate));
+                        await Task.WhenAll(updatedList.Select(x => _quaroVexApi.UpdateProgram(token, id, x.Id, x.ShouldUpdate)));
 
                         settings.IsFirstRun = false;
                         _repository.Update(settings);
@@ -263,7 +263,7 @@ namespace QuaroVex.UI.ViewModels
                                                    {
                                                        TokenSource.Cancel();
                                                        IsCanceled = true;
-                                                   }, Observable.Merge(UpdatePrograms.IsExecuting, cancelIsEnabled));
+                                                   }, UpdatePrograms.IsExecuting.CombineLatest(cancelIsEnabled, (running, notCanceled) => running && notCanceled));
 
             CheckForUpdates.Subscribe(x => { ScanDate = DateTime.Now.ToString("f"); });
 
@@ -302,6 +302,7 @@ namespace QuaroVex.UI.ViewModels
                     if (user?.Token == null)
                     {
                         ShowChartLegend = false;
+                        UpdatePieChartCollection.Clear();
                         UpdatePieChartCollection.Add(new PieSeries
                                                      {
                                                          Title = "Updates Unavailable",

@@ -161,7 +161,9 @@ namespace QuaroVex.UI.ViewModels
                                 Password = Storage.GetStorageKey(Storage.ElementSelect.Password)
                             };
 
-                            await Login.Execute(tmp);
+                            // A failed sign-in already reached ThrownExceptions; Catch keeps Execute's
+                            // observable from throwing it again out of this async subscriber.
+                            await Login.Execute(tmp).Catch(Observable.Return<ApiResult>(null));
                         }
                     }
                     else
@@ -169,7 +171,7 @@ namespace QuaroVex.UI.ViewModels
                         // Decryption is bound to the local machine, so a database copied from
                         // another machine cannot be decrypted here.
                         tmp.Password = Encryption.Decrypt(tmp.Password, tmp.Token, DataProtectionScope.LocalMachine);
-                        await Login.Execute(tmp);
+                        await Login.Execute(tmp).Catch(Observable.Return<ApiResult>(null));
                     }
                 }
             });

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Windows;
 using FluentScheduler;
 using LiteDB;
@@ -66,6 +68,9 @@ namespace QuaroVex.UI.ViewModels
                 var user = Repository.FirstOrDefault<User>();
                 Repository.Delete<User>(user.Id);
 
+                // The next login adds the update check again.
+                JobManager.RemoveJob("UpdateCheck");
+
                 // Cancels any running home work before the credentials are cleared and the login
                 // screen is shown.
                 await HomeViewModel.CancelCommand.Execute();
@@ -81,7 +86,7 @@ namespace QuaroVex.UI.ViewModels
             authObs.Subscribe(async x =>
             {
                 if (!x) return;
-                HostScreen.Router.Navigate.Execute(HomeViewModel);
+                await HostScreen.Router.Navigate.Execute(HomeViewModel);
 
                 // The setting is read once per login, so changing it later has no effect until the
                 // next login.
@@ -92,15 +97,15 @@ namespace QuaroVex.UI.ViewModels
 
                 // The fixed name "UpdateCheck" identifies the job; NonReentrant stops a slow check
                 // from overlapping the next run, and ToRunNow checks immediately before repeating
-                // every 8 hours.
+                // every 8 hours. A failed check is reported through ThrownExceptions and caught here.
                 JobManager.AddJob(
-                    async () => { await HomeViewModel.CheckForUpdates.Execute(); },
+                    async () => { await HomeViewModel.CheckForUpdates.Execute().Catch(Observable.Return<IEnumerable<Program>>(null)); },
                     s => s.WithName("UpdateCheck").NonReentrant().ToRunNow().AndEvery(8).Hours()
                 );
             });
 
-            // Discarded on purpose; this starting navigation is not awaited.
-            _ = HostScreen.Router.Navigate.Execute(LoginViewModel);
+            // This starting navigation is not awaited; Execute runs only once subscribed.
+            HostScreen.Router.Navigate.Execute(LoginViewModel).Subscribe();
 
             // Only Navigate's failures are reported to Rollbar and the log.
             Navigate.ThrownExceptions.Subscribe(ex =>
@@ -114,10 +119,10 @@ namespace QuaroVex.UI.ViewModels
 
             OpenLog = ReactiveCommand.Create(() =>
             {
-                // LastOrDefault takes the last name in enumeration order; if the folder is empty
-                // it passes null to Process.Start.
+                // LastOrDefault takes the last name in enumeration order; an empty folder opens nothing.
                 var files = Directory.EnumerateFiles(Constants.LogFolder);
-                Process.Start(files.LastOrDefault());
+                var file = files.LastOrDefault();
+                if (file != null) Process.Start(file);
             });
         }
 

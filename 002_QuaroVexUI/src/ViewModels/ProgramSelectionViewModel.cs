@@ -52,6 +52,7 @@ namespace QuaroVex.UI.ViewModels
                 // that can run Search with an empty string, which calls RefreshPrograms again.
                 SearchQuery = string.Empty;
                 Programs.Clear();
+                _searchableProgramList = new List<Program>();
 
                 if (!Utilities.Network.IsInternetAvailable())
                 {
@@ -92,14 +93,16 @@ namespace QuaroVex.UI.ViewModels
                     generalPrograms.Sort();
                     Programs.AddRange(generalPrograms);
                 }
+
+                _searchableProgramList = Programs.ToList();
             });
 
             // Turning change tracking on is what makes ItemChanged fire when a program's
             // properties change.
             Programs.ChangeTrackingEnabled = true;
 
-            // When saving a toggle fails, ShouldUpdate is flipped back. That flip is itself a
-            // change, so it fires ItemChanged and UpdateDatabase again.
+            // When saving a toggle fails, ShouldUpdate is flipped back. That flip is made with the
+            // list's notifications suppressed, so it does not fire ItemChanged and UpdateDatabase again.
             Programs.ItemChanged.Subscribe(async x =>
             {
                 var result = await UpdateDatabase(x.Sender);
@@ -107,7 +110,10 @@ namespace QuaroVex.UI.ViewModels
                 if (!result)
                 {
                     var program = Programs.FirstOrDefault(p => p.Id == x.Sender.Id);
-                    program.ShouldUpdate = !x.Sender.ShouldUpdate;
+                    using (Programs.SuppressChangeNotifications())
+                    {
+                        program.ShouldUpdate = !x.Sender.ShouldUpdate;
+                    }
                 }
             });
 
@@ -151,9 +157,8 @@ namespace QuaroVex.UI.ViewModels
         public IScreen HostScreen { get; }
 
         /// <summary>
-        /// Filters only the programs currently in the list, so narrowing a query cuts from what is
-        /// already shown. Widening or changing it does not bring removed items back until the query
-        /// is emptied.
+        /// Filters the programs that the last refresh loaded, so widening or changing a query brings
+        /// back the programs that match it.
         /// </summary>
         private async Task SearchPrograms(string searchText)
         {
@@ -166,7 +171,7 @@ namespace QuaroVex.UI.ViewModels
             {
                 // Matching is a case-insensitive substring match on Name. A program with a null
                 // Name throws.
-                var result = Programs.Where(x => x.Name.ToLower().Contains(searchText.ToLower())).ToList();
+                var result = _searchableProgramList.Where(x => x.Name.ToLower().Contains(searchText.ToLower())).ToList();
                 Programs.Clear();
 
                 foreach (var program in result) Programs.Add(program);
