@@ -28,7 +28,7 @@ namespace QuaroVex.Tests
             }
             try
             {
-                var start = new ProcessStartInfo("mono", $"\"{Path.Combine(ServerFixture.Root, "001_QuaroVexPatcher", "bin", "Debug", "net48", "Patcher.exe")}\"")
+                var start = new ProcessStartInfo("mono", $"\"{Path.Combine(ServerFixture.Root, "QuaroVex.Patcher", "bin", "Debug", "net48", "Patcher.exe")}\"")
                 {
                     WorkingDirectory = folder,
                     UseShellExecute = false
