@@ -42,19 +42,19 @@ namespace QuaroVex.Patcher
 
           var config = JsonConvert.DeserializeObject<Config>(json);
           var installDir = Registry.GetValue(localMachine, "Path", null) as string;
-          var host = Registry.GetValue(localMachine, "Version", null) as string;
+          var installedVersion = Registry.GetValue(localMachine, "Version", null) as string;
 
-          Serilog.Log.Information("{config}", JsonConvert.SerializeObject(config, Formatting.Indented));
+          Log.Information("{config}", JsonConvert.SerializeObject(config, Formatting.Indented));
 
-          if(string.IsNullOrWhiteSpace(host))
-            host = Registry.GetValue(currentUser, "Version", "0.0.0.0") as string ?? "0.0.0.0";
+          if(string.IsNullOrWhiteSpace(installedVersion))
+            installedVersion = Registry.GetValue(currentUser, "Version", "0.0.0.0") as string ?? "0.0.0.0";
 
           if (string.IsNullOrWhiteSpace(installDir))
             installDir = Registry.GetValue(currentUser, "Path", null) as string ?? $"{ProgramFilesx86()}\\QuaroVex\\";
 
-          Log.Information("{path} {version}", installDir, host);
+          Log.Information("{path} {version}", installDir, installedVersion);
 
-          if (new Version(host) < new Version(config.Version))
+          if (new Version(installedVersion) < new Version(config.Version))
           {
             var fileLocation = $"{Constants.ProgramData}\\{config.FileName}";
             web.DownloadFile(new Uri(config.UrlLocation), fileLocation);
