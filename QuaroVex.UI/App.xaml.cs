@@ -25,7 +25,7 @@ namespace QuaroVex.UI
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            RollbarLocator.RollbarInstance.Configure(new Rollbar.RollbarConfig("YOUR_ROLLBAR_ACCESS_TOKEN")
+            RollbarLocator.RollbarInstance.Configure(new RollbarConfig("YOUR_ROLLBAR_ACCESS_TOKEN")
             {
                 Environment = "Development",
                 // Reference: https://docs.rollbar.com/docs/sending-data-net
@@ -44,12 +44,12 @@ namespace QuaroVex.UI
                 Application.Current.Shutdown();
                 return;
             }
-            var p = new FluentCommandLineParser<CommandArguments>();
-            p.Setup(arg => arg.Tray)
+            var parser = new FluentCommandLineParser<CommandArguments>();
+            parser.Setup(arg => arg.Tray)
                 .As('t', "tray")
                 .SetDefault(false);
 
-            var result = p.Parse(e.Args);
+            var result = parser.Parse(e.Args);
 
             JobManager.Initialize(new Registry());
             var bootstrapper = new Bootstrapper();
@@ -58,7 +58,7 @@ namespace QuaroVex.UI
             {
                 Log.Error("Error parsing Command Line: {error}", result.ErrorText);
             }
-            if (p.Object.Tray)
+            if (parser.Object.Tray)
             {
                 // Show is called before hiding so the window is created once even when starting in
                 // the tray; hiding it afterwards keeps it out of view.

@@ -218,13 +218,13 @@ namespace QuaroVex.UI.ViewModels
 
                     if (activeUser is null)
                     {
-                        var userActive = new ApiResult
-                                         {
-                                             Msg = "Your computer has been deactivated. If this is an error then please click the link below to login and reactivate your computer",
-                                             UrlText = "Login Here",
-                                             Url = "https://portal.example/login/"
-                                         };
-                        await DialogHost.Show(userActive);
+                        var deactivated = new ApiResult
+                                          {
+                                              Msg = "Your computer has been deactivated. If this is an error then please click the link below to login and reactivate your computer",
+                                              UrlText = "Login Here",
+                                              Url = "https://portal.example/login/"
+                                          };
+                        await DialogHost.Show(deactivated);
                         MessageBus.Current.SendMessage(Resources.sublack);
 
                         return new List<Models.Program>();
@@ -448,9 +448,7 @@ namespace QuaroVex.UI.ViewModels
 
             filteredPrograms.AddRange(programList.Where(x => x.ShouldUpdate && x.InstalledVersion == null));
 
-            var result = programList.Union(filteredPrograms);
-
-            return result;
+            return programList.Union(filteredPrograms);
         }
 
         private void RefreshRecentUpdates()

@@ -135,7 +135,7 @@ namespace QuaroVex.UI.ViewModels
             Login.ThrownExceptions.Subscribe(ex =>
             {
                 Log.Error(ex, "Login");
-                RollbarLocator.RollbarInstance.Error(ex, (System.Collections.Generic.Dictionary<string, object>)EnvironmentInfo.Create());
+                RollbarLocator.RollbarInstance.Error(ex, EnvironmentInfo.Create());
             });
             // This becomes true while the command runs, so the view can show progress.
             Login.IsExecuting.ToProperty(this, x => x.IsLoggingIn, out _isLoggingIn);
@@ -146,16 +146,16 @@ namespace QuaroVex.UI.ViewModels
                 if (_repository.FirstOrDefault<Settings>()?.AutoLogin != false)
                 {
                     IsLoggedIn = false;
-                    var tmp = _repository.FirstOrDefault<User>();
+                    var savedUser = _repository.FirstOrDefault<User>();
                     // With no saved user, the credentials read from the storage file are passed as
                     // they stand, while a saved user's password must be decrypted with its token
                     // first.
-                    if (tmp == null)
+                    if (savedUser == null)
                     {
                         if (Storage.StorageAlreadyExists())
                         {
                             // Set Login Credentials
-                            tmp = new User
+                            savedUser = new User
                             {
                                 Username = Storage.GetStorageKey(Storage.ElementSelect.UserName),
                                 Password = Storage.GetStorageKey(Storage.ElementSelect.Password)
@@ -163,15 +163,15 @@ namespace QuaroVex.UI.ViewModels
 
                             // A failed sign-in already reached ThrownExceptions; Catch keeps Execute's
                             // observable from throwing it again out of this async subscriber.
-                            await Login.Execute(tmp).Catch(Observable.Return<ApiResult>(null));
+                            await Login.Execute(savedUser).Catch(Observable.Return<ApiResult>(null));
                         }
                     }
                     else
                     {
                         // Decryption is bound to the local machine, so a database copied from
                         // another machine cannot be decrypted here.
-                        tmp.Password = Encryption.Decrypt(tmp.Password, tmp.Token, DataProtectionScope.LocalMachine);
-                        await Login.Execute(tmp).Catch(Observable.Return<ApiResult>(null));
+                        savedUser.Password = Encryption.Decrypt(savedUser.Password, savedUser.Token, DataProtectionScope.LocalMachine);
+                        await Login.Execute(savedUser).Catch(Observable.Return<ApiResult>(null));
                     }
                 }
             });

@@ -55,11 +55,8 @@ namespace QuaroVex.UI.ViewModels
             MessageBus.Current.Listen<System.Drawing.Icon>()
                 .ToProperty(this, x => x.TaskbarIcon, out _taskbarIcon);
 
-            Navigate = ReactiveCommand.CreateFromTask<IRoutableViewModel, IRoutableViewModel>(async vm =>
-            {
-                var x = await HostScreen.Router.Navigate.Execute(vm);
-                return x;
-            }, authObs);
+            Navigate = ReactiveCommand.CreateFromTask<IRoutableViewModel, IRoutableViewModel>(
+                async vm => await HostScreen.Router.Navigate.Execute(vm), authObs);
 
             Logout = ReactiveCommand.CreateFromTask(async () =>
             {

@@ -221,30 +221,28 @@ namespace QuaroVex.UI.ViewModels
         /// </summary>
         private IEnumerable<Program> GetInstalledVersions(List<Program> programList)
         {
-            var tempListForConcat = new List<Program>();
+            var matchedPrograms = new List<Program>();
 
             foreach (var installedProgram in InstalledPrograms.GetInstalledPrograms())
             {
                 // Names are compared with digits removed, so a registry name with a different
                 // version number in it still matches. The first match wins.
-                var p = programList.FirstOrDefault(x =>
+                var program = programList.FirstOrDefault(x =>
                     x.RegistryName64.RemoveNumbers() == installedProgram.Name.RemoveNumbers() ||
                     x.RegistryName32.RemoveNumbers() == installedProgram.Name.RemoveNumbers());
-                if (p == null) continue;
+                if (program == null) continue;
 
-                p.InstalledVersion =
-                    p.InstalledVersion.ToVersion() > installedProgram.InstalledVersion.ToVersion()
-                        ? p.InstalledVersion
+                program.InstalledVersion =
+                    program.InstalledVersion.ToVersion() > installedProgram.InstalledVersion.ToVersion()
+                        ? program.InstalledVersion
                         : installedProgram.InstalledVersion;
 
-                tempListForConcat.Add(p);
+                matchedPrograms.Add(program);
             }
 
             // Union removes duplicates, so a program found through several installed entries
             // appears once.
-            var combinedLists = programList.Union(tempListForConcat);
-
-            return combinedLists;
+            return programList.Union(matchedPrograms);
         }
     }
 }

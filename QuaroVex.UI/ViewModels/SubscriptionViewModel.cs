@@ -20,7 +20,7 @@ namespace QuaroVex.UI.ViewModels
     {
         private readonly LiteRepository _repository;
         private readonly IQuaroVexApi _quaroVexApi;
-        private readonly string productKey;
+        private readonly string _productKey;
         private Settings _settings;
         private bool _startLogout;
         private Subscription _subscription;
@@ -30,17 +30,17 @@ namespace QuaroVex.UI.ViewModels
             _quaroVexApi = quaroVexApi;
             _repository = repository;
             HostScreen = screen;
-            productKey = LegacyHardwareId.GetID();
+            _productKey = LegacyHardwareId.GetID();
 
             // Any change to these four flags writes the whole Settings object back to LiteDB.
             this.WhenAnyValue(x => x.Settings.DetectNewlyInstallPrograms, x => x.Settings.AutoLogin,
-                    x => x.Settings.AutoUpdatePrograms, n => n.Settings.EnableNotifications)
+                    x => x.Settings.AutoUpdatePrograms, x => x.Settings.EnableNotifications)
                 .Subscribe(x => { _repository.Update(Settings); });
 
             this.WhenNavigatedToObservable().Subscribe(async _ =>
             {
                 var subscription =
-                    await _quaroVexApi.GetSubscriptionAsync(_repository.FirstOrDefault<User>().Token, productKey);
+                    await _quaroVexApi.GetSubscriptionAsync(_repository.FirstOrDefault<User>().Token, _productKey);
                 // A null subscription is treated as a deactivated computer. The user is shown a
                 // login link, and a message is sent on the bus.
                 if (subscription == null)

@@ -22,7 +22,7 @@ namespace QuaroVex.UI.Views
             // Bind the view model's context to the data context of the current view
             this.WhenAnyValue(x => x.ViewModel).BindTo(this, x => x.DataContext);
 
-            // Activate the binding for lots of innit
+            // Activate the bindings while the view is shown
             this.WhenActivated(d =>
             {
                 // Bind the visibility of login and progress container
